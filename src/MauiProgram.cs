@@ -1,7 +1,9 @@
 using Microsoft.Extensions.Logging;
 using PrineVex.Models;
 using PrineVex.Pages;
+#if ANDROID
 using PrineVex.Platforms.Android;
+#endif
 using PrineVex.Services;
 
 namespace PrineVex;
@@ -32,7 +34,11 @@ public static class MauiProgram
 
         builder.Services.AddSingleton<SessionService>();
         // پر کردن خودکار کد OTP از پیامک دستگاه (اندروید).
+#if ANDROID
         builder.Services.AddSingleton<IOtpAutoFill, OtpAutoFillService>();
+#else
+        builder.Services.AddSingleton<IOtpAutoFill, NoOpOtpAutoFill>();
+#endif
         // One shared HttpClient for the whole app; its base address keeps the trailing slash that
         // BrandConfig.Load adds, so relative paths are appended rather than replacing the last
         // segment.
