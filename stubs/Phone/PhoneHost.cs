@@ -11,7 +11,9 @@ namespace Phone;
 
 public sealed class PhoneHost
 {
-    private static readonly TimeSpan Settle = TimeSpan.FromMilliseconds(300);
+    // Longer than the short delays the pages await (LoginPage waits 200 ms before verifying), which
+    // neither the UI queue nor the HTTP count can see.
+    private static readonly TimeSpan Settle = TimeSpan.FromMilliseconds(500);
     private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(60);
 
     private readonly UiThread _ui = UiThread.Instance;
@@ -200,15 +202,20 @@ public sealed class PhoneHost
     private Task<bool> ShowAlert(Page page, AlertArguments args)
     {
         var buttons = new[] { args.Accept, args.Cancel }.Where(b => b != null).ToList();
-        return Ask(args.Title, args.Message, buttons).ContinueWith(t => args.Accept != null && t.Result == 0);
+        return Ask(args.Title, args.Message, buttons)
+            .ContinueWith(t => args.Accept != null && t.Result == 0, TaskContinuationOptions.ExecuteSynchronously);
     }
 
     private Task<string> ShowActionSheet(Page page, ActionSheetArguments args)
     {
         var buttons = args.Buttons.Append(args.Destruction).Append(args.Cancel).Where(b => b != null).ToList();
-        return Ask(args.Title, "", buttons).ContinueWith(t => buttons[t.Result]);
+        return Ask(args.Title, "", buttons).ContinueWith(t => buttons[t.Result], TaskContinuationOptions.ExecuteSynchronously);
     }
 
+    /// <summary>
+    /// The answer runs the page's continuation inline, so that it is queued on the UI thread
+    /// before the command ends and the wait for idle sees it.
+    /// </summary>
     private Task<int> Ask(string title, string message, List<string> buttons)
     {
         var alert = new Alert(title ?? "", message ?? "", buttons, new TaskCompletionSource<int>());
