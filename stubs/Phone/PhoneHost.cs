@@ -19,12 +19,13 @@ public sealed class PhoneHost
     private readonly UiThread _ui = UiThread.Instance;
     private readonly Screen _screen = new();
     private MauiContext _context = null!;
-    private Window _window = null!;
     private Page? _alertPage;
 
     private PhoneHost()
     {
     }
+
+    public Window Window { get; private set; } = null!;
 
     /// <summary>The alert waiting for an answer, if any.</summary>
     public Alert? OpenAlert { get; private set; }
@@ -46,25 +47,23 @@ public sealed class PhoneHost
         _context = new MauiContext(new HostServices(mauiApp.Services, this));
         var app = mauiApp.Services.GetRequiredService<IApplication>();
         Attach(app, new HostHandler<IApplication>());
-        _window = (Window)app.CreateWindow(null);
-        Attach(_window, new HostHandler<IWindow>());
+        Window = (Window)app.CreateWindow(null);
+        Attach(Window, new HostHandler<IWindow>());
         _ui.Drained += AfterWork;
-        ((IWindow)_window).Created();
-        ((IWindow)_window).Activated();
+        ((IWindow)Window).Created();
+        ((IWindow)Window).Activated();
         AfterWork();
     }
 
     /// <summary>Stops this app instance from reacting to the UI thread; the next Start makes a new one.</summary>
     public void Stop() => _ui.Invoke(() => _ui.Drained -= AfterWork);
 
-    public Window Window => _window;
-
     /// <summary>The page on top: modal, navigation or Shell stack.</summary>
     public Page? TopPage
     {
         get
         {
-            var page = _window.Navigation.ModalStack.LastOrDefault() ?? _window.Page;
+            var page = Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page;
             return page switch
             {
                 Shell shell => shell.CurrentPage,
@@ -109,7 +108,7 @@ public sealed class PhoneHost
                 {
                     Button { IsEnabled: false } => "that button is disabled",
                     Button button => Do(button.SendClicked),
-                    View view when Tappable(view) is { } tap => Do(() => SendTapped.Invoke(tap, [view, null])),
+                    View view when Screen.Tappable(view) is { } tap => Do(() => SendTapped.Invoke(tap, [view, null])),
                     _ => "nothing to tap there"
                 };
             case "type":
@@ -119,9 +118,9 @@ public sealed class PhoneHost
                 entry.Text = parts.Length > 1 ? parts[1] : "";
                 return null;
             case "back":
-                return _window.Page?.SendBackButtonPressed() == true ? null : "nothing to go back to";
+                return Window.Page?.SendBackButtonPressed() == true ? null : "nothing to go back to";
             case "tab":
-                if (_window.Page is not Shell { CurrentItem: { } bar } || _screen.FindTab(bar, rest) is not { } section)
+                if (Window.Page is not Shell { CurrentItem: { } bar } || _screen.FindTab(bar, rest) is not { } section)
                     return "no such tab";
                 ((IShellItemController)bar).ProposeSection(section);
                 return null;
@@ -175,17 +174,17 @@ public sealed class PhoneHost
     private void AfterWork()
     {
         // A Shell tab's page is made by the platform when the tab is shown.
-        if (_window.Page is Shell { CurrentPage: null } shell
+        if (Window.Page is Shell { CurrentPage: null } shell
             && shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
             content.GetOrCreateContent();
 
         // Alerts are routed through the window once its page is attached, as the platform does
         // when the page gets its handler; Shell and NavigationPage keep no handler here, so that
         // their navigation runs inside the controls.
-        if (_window.Page != _alertPage)
+        if (Window.Page != _alertPage)
         {
-            _alertPage = _window.Page;
-            PageAttached.Invoke(_window, [_window, EventArgs.Empty]);
+            _alertPage = Window.Page;
+            PageAttached.Invoke(Window, [Window, EventArgs.Empty]);
         }
 
         // A page without a handler keeps its alerts pending, so each page shown gets one.
@@ -222,9 +221,6 @@ public sealed class PhoneHost
         OpenAlert = alert;
         return alert.Answer.Task;
     }
-
-    private static TapGestureRecognizer? Tappable(View view) =>
-        view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
 
     private static T? Find<T>(IVisualTreeElement? root, Func<T, bool>? match = null) where T : class
     {

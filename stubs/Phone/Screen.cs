@@ -73,7 +73,7 @@ internal sealed class Screen
                     ? $"{Number(entry)} entry: ({entry.Placeholder})"
                     : $"{Number(entry)} entry: {entry.Text}");
                 return;
-            case View view when !inTappable && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+            case View view when !inTappable && Tappable(view) != null:
                 Line(depth, $"{Number(view)} {Caption(view)}");
                 inTappable = true;
                 break;
@@ -111,6 +111,9 @@ internal sealed class Screen
             Walk(view, depth + 1, inTappable);
         }
     }
+
+    public static TapGestureRecognizer? Tappable(View view) =>
+        view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
 
     private string Number(View view)
     {
