@@ -82,14 +82,11 @@ public sealed class PhoneHost
         string verb = words[0], rest = words.Length > 1 ? words[1].Trim() : "";
         string? note;
         if (verb == "wait")
-        {
-            Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)));
-            note = null;
-        }
+            note = double.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out var seconds) && seconds >= 0
+                ? Do(() => Thread.Sleep(TimeSpan.FromSeconds(seconds)))
+                : "wait takes a number of seconds";
         else
-        {
             note = _ui.Invoke(() => Execute(verb, rest));
-        }
         WaitIdle();
         var screen = Render();
         return note == null ? screen : $"({note})\n{screen}";
