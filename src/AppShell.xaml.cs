@@ -93,13 +93,15 @@ public partial class AppShell : Shell
     // توکن منقضی شد: به صفحهٔ ورود بازگردانده شود.
     private void OnUnauthorized()
     {
-        // Unauthorized may fire from several failing calls at once, so pushing the login page
-        // again is skipped while it is already current.
-        MainThread.BeginInvokeOnMainThread(async () =>
+        // The session is already cleared, so the window goes back to the login gate, as sign-out
+        // does, and back cannot reach the signed-in pages. Unauthorized may fire from several
+        // failing calls at once, so this is skipped once the shell has left the window.
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            if (Shell.Current?.CurrentPage is LoginPage)
+            if (Window?.Page != this)
                 return;
-            await GoToAsync("LoginPage");
+            if (Application.Current is App app)
+                app.ReturnToLogin();
         });
     }
 }

@@ -174,7 +174,7 @@ public partial class MyAppointmentsPage : ContentPage
 
         await DisplayAlert(
             result.Result ? "انجام شد" : "لغو نوبت انجام نشد",
-            string.IsNullOrWhiteSpace(result.Message) ? "نوبت لغو شد." : result.Message,
+            result.Result && string.IsNullOrWhiteSpace(result.Message) ? "نوبت لغو شد." : result.Message,
             "باشه");
 
         // Reloading after a successful cancel or score moves the appointment to its new tab and
@@ -209,7 +209,7 @@ public partial class MyAppointmentsPage : ContentPage
 
         await DisplayAlert(
             result.Result ? "ثبت شد" : "ثبت امتیاز انجام نشد",
-            string.IsNullOrWhiteSpace(result.Message) ? "امتیاز شما ثبت شد." : result.Message,
+            result.Result && string.IsNullOrWhiteSpace(result.Message) ? "امتیاز شما ثبت شد." : result.Message,
             "باشه");
 
         if (result.Result)

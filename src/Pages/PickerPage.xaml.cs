@@ -58,4 +58,13 @@ public partial class PickerPage : ContentPage
         _completion = null;
         return base.OnBackButtonPressed();
     }
+
+    // The navigation bar's back arrow pops the page without OnBackButtonPressed, so leaving by
+    // any way ends the pick with null; after a tap or back press the completion is already cleared.
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _completion?.TrySetResult(null);
+        _completion = null;
+    }
 }

@@ -1,4 +1,6 @@
+using Phone;
 using PrineVex.Models;
+using PrineVex.Pages;
 using PrineVex.Services;
 
 namespace PrineVex.Tests;
@@ -44,7 +46,7 @@ public class JobTests : AppTest
     }
 
     [Fact]
-    public void Search_HidesADisabledCity_NarrowsBySpecialty_AndLoadsTheNextPage()
+    public async Task Search_HidesADisabledCity_NarrowsBySpecialty_AndLoadsTheNextPage()
     {
         SignIn();
         Assert.Contains("تهران", Screen);
@@ -62,6 +64,15 @@ public class JobTests : AppTest
         Do("tap قلب و عروق");
         Assert.NotEmpty(Doctors());
         Assert.All(Doctors(), line => Assert.Contains("قلب و عروق", line));
+
+        // The navigation bar's back arrow pops the picker without the back button.
+        var pick = UiThread.Instance.Invoke(() =>
+            new PickerPage().PickAsync(Phone.TopPage!.Navigation, "انتخاب تخصص", "همه تخصص‌ها", []));
+        Phone.WaitIdle();
+        UiThread.Instance.Invoke(() => Phone.TopPage!.Navigation.PopAsync());
+        Phone.WaitIdle();
+        Assert.True(pick.IsCompleted);
+        Assert.Null(await pick);
     }
 
     [Fact]
@@ -211,6 +222,9 @@ public class JobTests : AppTest
         Do("tab 2");
         Assert.StartsWith("== ورود ==", Screen);
         Assert.False(new SessionService().IsSignedIn);
+        Do("back");
+        Assert.Contains("== ورود ==", Screen);
+        Assert.DoesNotContain("tabs:", Screen);
 
         Do($"type {N("09xxxxxxxxx")} {SeededMobile}");
         Do("tap دریافت کد تایید");

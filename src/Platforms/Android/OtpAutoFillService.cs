@@ -24,6 +24,9 @@ public sealed class OtpAutoFillService : IOtpAutoFill
     /// </summary>
     private static Action<string>? _callback;
     private ConsentReceiver? _receiver;
+    // The activity the receiver was registered on, so Stop unregisters it there even when another
+    // activity is current by then.
+    private global::Android.App.Activity? _registeredOn;
 
     public bool IsSupported => true;
 
@@ -45,6 +48,7 @@ public sealed class OtpAutoFillService : IOtpAutoFill
             // The permission string limits senders to Google Play Services, so other apps cannot
             // inject a fake retrieved-SMS broadcast.
             ContextCompatRegister(activity, _receiver, filter);
+            _registeredOn = activity;
         }
         catch
         {
@@ -62,15 +66,14 @@ public sealed class OtpAutoFillService : IOtpAutoFill
             return;
         try
         {
-            // Unregistering uses whichever activity is current now; if that activity changed since
-            // Start, the call may throw and the exception is swallowed.
-            Microsoft.Maui.ApplicationModel.Platform.CurrentActivity?.UnregisterReceiver(_receiver);
+            _registeredOn?.UnregisterReceiver(_receiver);
         }
         catch
         {
             // receiver may already be gone; nothing else to release
         }
         _receiver = null;
+        _registeredOn = null;
     }
 
     private static void ContextCompatRegister(global::Android.App.Activity activity, BroadcastReceiver receiver,
