@@ -18,7 +18,7 @@ public class MainActivity : MauiAppCompatActivity
         base.OnActivityResult(requestCode, resultCode, data);
         // This request code must match the one used when the SMS consent activity was started;
         // other results are passed only to the base class.
-        if (requestCode == 7011)
+        if (requestCode == PrineVex.Platforms.Android.OtpAutoFillService.ConsentRequestCode)
             PrineVex.Platforms.Android.OtpAutoFillService.HandleConsentResult(resultCode, data);
     }
 }

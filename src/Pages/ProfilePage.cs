@@ -122,7 +122,7 @@ public partial class ProfilePage : ContentPage
         var tap = new TapGestureRecognizer();
         // Any exception thrown by the action escapes this async handler.
         tap.Tapped += async (_, _) => await action();
-        ((View)row).GestureRecognizers.Add(tap);
+        row.GestureRecognizers.Add(tap);
         return row;
     }
 

@@ -125,13 +125,9 @@ public sealed class QuarezaApiClient
 
     private async Task<ApiResult<TOut>> PostAsync<TIn, TOut>(string path, TIn body, bool authenticated)
     {
-        return await SendAsync<TOut>(() =>
+        return await SendAsync<TOut>(() => new HttpRequestMessage(HttpMethod.Post, path)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, path)
-            {
-                Content = JsonContent.Create(body),
-            };
-            return request;
+            Content = JsonContent.Create(body),
         }, authenticated);
     }
 
